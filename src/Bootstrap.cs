@@ -83,7 +83,7 @@ namespace Eltelin
 			if (result == null || result.Version < 1 || result.Size < 1 || result.Size > 21474836480L || result.UnpackedSize < 1 || result.UnpackedSize > 32212254720L || result.FileCount < 1 || result.FileCount > 100000 || result.Sha256 == null || !System.Text.RegularExpressions.Regex.IsMatch(result.Sha256, "^[a-fA-F0-9]{64}$") || String.IsNullOrWhiteSpace(result.Url)) throw new Exception("Ungültiges Clientpaket.");
 			return result;
 		}
-		static async System.Threading.Tasks.Task Fetch(System.Net.Http.HttpClient http, Uri url, string path, long limit, Action<string, int> report)
+		internal static async System.Threading.Tasks.Task Fetch(System.Net.Http.HttpClient http, Uri url, string path, long limit, Action<string, int> report)
 		{
 			using (var response = await http.GetAsync(url, System.Net.Http.HttpCompletionOption.ResponseHeadersRead))
 			{
