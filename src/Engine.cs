@@ -80,7 +80,7 @@ namespace Eltelin
 		}
 		public static string Target(string relative)
 		{
-			if (String.IsNullOrEmpty(relative) || relative.StartsWith("/") || relative.Contains("\\") || relative.Contains(":") || relative.Split('/').Contains("..") || Path.IsPathRooted(relative)) throw new Exception("Ungültiger Dateipfad: " + relative);
+			if (String.IsNullOrEmpty(relative) || relative.Contains("\\") || relative.Contains(":") || relative.Split('/').Contains("..") || Path.IsPathRooted(relative)) throw new Exception("Ungültiger Dateipfad: " + relative);
 			string root = Path.GetFullPath(Client).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
 			string full = Path.GetFullPath(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar)));
 			if (full.Length <= root.Length || !full.StartsWith(root, StringComparison.OrdinalIgnoreCase)) throw new Exception("Dateipfad außerhalb des Clients: " + relative);

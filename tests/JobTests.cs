@@ -65,12 +65,13 @@ public class JobTests
 			launcher.Show();
 			var resolution = launcher.Controls.OfType<ComboBox>().Single();
 			var full = launcher.Controls.OfType<CheckBox>().Single(c => c.Text == "Vollbild");
+			var save = launcher.Controls.OfType<Button>().Single(b => b.Text == "SPEICHERN");
 			Assert.Equal("1600 x 900", resolution.SelectedItem);
 			Assert.True(full.Checked);
 			resolution.SelectedItem = "1280 x 720"; full.Checked = false;
-			launcher.Controls.OfType<Button>().Single(b => b.Text == "SPEICHERN").PerformClick();
+			save.PerformClick();
 			resolution.SelectedItem = "1024 x 768";
-			launcher.Controls.OfType<Button>().Single(b => b.Text == "SPEICHERN").PerformClick();
+			save.PerformClick();
 		}
 		Assert.Equal("1024 768 0", File.ReadAllText(Path.Combine(Engine.Base, "Data/Etc/DisplaySize.txt")));
 		Assert.Equal("1600 900 1", File.ReadAllText(Path.Combine(Engine.State, "DisplaySize-original.txt")));
