@@ -49,9 +49,9 @@ public static class LauncherNews {
    // The eight second limit covers headers and the whole body read, not only the connection.
    timeout.CancelAfter(TimeSpan.FromSeconds(8));
    // Redirects are disabled only on the handler created here; a caller-supplied handler keeps its
-   // own settings.
+   // own settings and is not disposed.
    HttpClientHandler ownedTransport=null;if(transport==null){ownedTransport=new HttpClientHandler();ownedTransport.AllowAutoRedirect=false;transport=ownedTransport;}
-   using(HttpClient client=new HttpClient(transport)){
+   using(HttpClient client=new HttpClient(transport,ownedTransport!=null)){
     using(HttpResponseMessage response=await client.GetAsync(uri,HttpCompletionOption.ResponseHeadersRead,timeout.Token)){
      response.EnsureSuccessStatusCode();long? length=response.Content.Headers.ContentLength;
      // Content-Length is only a first check; chunked or lying responses are caught by the running

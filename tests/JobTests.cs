@@ -37,8 +37,11 @@ public class JobTests
 	public class Feed : HttpMessageHandler
 	{
 		public HttpContent Content;
+		bool disposed;
+		protected override void Dispose(bool disposing) { disposed = true; }
 		protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellation)
 		{
+			if (disposed) throw new ObjectDisposedException(nameof(Feed));
 			return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = Content });
 		}
 	}
@@ -48,10 +51,14 @@ public class JobTests
 	[Fact]
 	public async Task NewsFeedFillsBothTabs()
 	{
-		NewsFeed feed = await LauncherNews.Fetch(null, CancellationToken.None, new Feed { Content = new StringContent(News) });
+		var portal = new Feed { Content = new StringContent(News) };
+		NewsFeed feed = await LauncherNews.Fetch(null, CancellationToken.None, portal);
 		Assert.Contains("Patch", LauncherNews.Render(feed, false));
 		Assert.DoesNotContain("Fest", LauncherNews.Render(feed, false));
 		Assert.Contains("Fest", LauncherNews.Render(feed, true));
+		// The caller's handler stays usable after a fetch.
+		portal.Content = new StringContent(News);
+		Assert.Equal(2, (await LauncherNews.Fetch(null, CancellationToken.None, portal)).entries.Length);
 	}
 
 	[Fact]
