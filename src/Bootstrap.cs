@@ -224,11 +224,10 @@ namespace Eltelin
 					string archive = Path.Combine(temp, "client.zip"); await Fetch(http, Secure(new Uri(url, meta.Url).AbsoluteUri), archive, meta.Size, report);
 					if (new FileInfo(archive).Length != meta.Size || !String.Equals(Engine.Hash(archive), meta.Sha256, StringComparison.OrdinalIgnoreCase)) throw new Exception("Clientdownload beschädigt.");
 					report("Clientdateien prüfen und installieren …", 70);
-					Action<Entry> record = extracted.Add;
 					// Staging lives beside the target, on the same volume, so Directory.Move can
 					// rename it.
 					staging = Path.Combine(clientParent, ".install-" + Guid.NewGuid().ToString("N"));
-					Extract(archive, staging, meta, record);
+					Extract(archive, staging, meta, extracted.Add);
 					Engine.SafeRoot(); Engine.EnsureStopped();
 					// Checked again because the target may have appeared while extracting.
 					if (Directory.Exists(Engine.Client) || File.Exists(Engine.Client)) throw new Exception("Zielordner wurde während der Installation angelegt.");
